@@ -311,4 +311,57 @@ namespace CyriRo.Checks
         /// </summary>
         public void Dispose() { _http.Dispose(); }
     }
+
+    /// <summary>Backup health from Veeam: one status item per job and one free-space number per
+    /// repository. Login and read failures, VeeamCertException included, are left to Engine.</summary>
+    internal static class VeeamCheck
+    {
+        public static async Task<CheckResult> Run(CheckDef c, ProbeSecrets s)
+        {
+            var res = new CheckResult { CheckId = c.Id };
+            if (string.IsNullOrEmpty(s.VeeamHost))
+            {
+                res.Error = "سرور Veeam در فرم پروب (برگه‌ی Veeam) تنظیم نشده";
+                return res;
+            }
+            using (var client = new VeeamClient(s))
+            {
+                await client.LoginAsync().ConfigureAwait(false);
+
+                var jobs = await client.GetInventoryAsync("/api/v1/jobs/states").ConfigureAwait(false);
+                foreach (var j in jobs.All)
+                {
+                    string name = Text(j, "name");
+                    string result = Text(j, "lastResult");
+                    string lastRun = Text(j, "lastRun");
+                    // None means the job has not run yet, which is not a fault.
+                    string status = result == "Failed" ? "crit" : result == "Warning" ? "warn" : "ok";
+                    string msg = result == "None" || result == ""
+                        ? "هنوز اجرا نشده"
+                        : "آخرین نتیجه: " + result + " — آخرین اجرا: " +
+                          (DateTimeOffset.TryParse(lastRun, out var at) ? at.LocalDateTime.ToString("yyyy-MM-dd HH:mm") : lastRun);
+                    res.Items.Add(SensorItem.StatusOf(Keys.Slug("veeam_job_", name, 64), "کار Veeam: " + name, status, msg,
+                        new { last_result = result, last_run = lastRun }));
+                }
+                if (!jobs.Complete) res.Error = "فهرست کارهای Veeam کامل خوانده نشد";
+
+                foreach (var r in await client.GetListAsync("/api/v1/backupInfrastructure/repositories/states").ConfigureAwait(false))
+                {
+                    // A repository without a capacity (e.g. offline) has no share to report.
+                    if (!r.TryGetProperty("capacityGB", out var capEl) || !capEl.TryGetDouble(out double cap) || cap <= 0) continue;
+                    double free = r.TryGetProperty("freeGB", out var freeEl) && freeEl.TryGetDouble(out double f) ? f : 0;
+                    string name = Text(r, "name");
+                    res.Items.Add(SensorItem.Number(Keys.Slug("veeam_repo_", name, 64), "فضای آزاد مخزن " + name,
+                        free * 100.0 / cap, "%", 15, 7, "below",
+                        new { free_gb = Math.Round(free, 1), capacity_gb = Math.Round(cap, 1) }));
+                }
+            }
+            return res;
+        }
+
+        private static string Text(JsonElement e, string name)
+        {
+            return e.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null ? v.ToString() : "";
+        }
+    }
 }
