@@ -217,10 +217,11 @@ namespace CyriRo.Checks
         public static async Task<CheckResult> Internet(CheckDef c, string serverUrl)
         {
             var res = new CheckResult { CheckId = c.Id };
+            // The ping targets come from the params ping1 and ping2, else the two public resolvers.
             // Both ping series start without being awaited, so they run while the DNS and TCP
             // tests proceed and are awaited further down.
-            var p1 = PingMany("4.2.2.4", 3, 1500);
-            var p2 = PingMany("8.8.8.8", 3, 1500);
+            var p1 = PingMany(c.Param("ping1") ?? "4.2.2.4", 3, 1500);
+            var p2 = PingMany(c.Param("ping2") ?? "8.8.8.8", 3, 1500);
 
             bool dnsOk = false;
             try
