@@ -34,7 +34,7 @@ namespace CyriRo
         public ProbeForm()
         {
             Text = "پروب CyriRo — نسخه‌ی " + ProbeApi.Version;
-            Font = AppFont.Get(10f);
+            Font = Measurable(AppFont.Get(10f));
             RightToLeft = RightToLeft.Yes;
             RightToLeftLayout = true;
             ClientSize = new Size(720, 440);
@@ -158,6 +158,16 @@ namespace CyriRo
                 _checks.Items.Add(new ListViewItem(new[] { c.Device, c.Label, c.Status, c.Summary, c.LastRun?.ToString("yyyy-MM-dd HH:mm") ?? "" }));
             _checks.EndUpdate();
             _status.Text = "در صف ارسال: " + st.Pending + (st.LastError == null ? "" : " — آخرین خطا: " + st.LastError);
+        }
+
+        /// <summary>
+        /// The font as given, or, where GDI+ can't measure a private-collection family (libgdiplus
+        /// under Mono), the same family by name, as AppFont also registered it with GDI.
+        /// </summary>
+        private static Font Measurable(Font f)
+        {
+            try { return f.Height > 0 ? f : f; }
+            catch (ArgumentException) { return new Font(f.FontFamily.Name, f.Size, f.Style); }
         }
 
         private static Label Note() { return new Label { AutoSize = true, MaximumSize = new Size(460, 0) }; }

@@ -4,7 +4,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$here/out"
-gcc -shared -fPIC -O2 -o "$here/out/libgdi_font.so" "$here/gdi_font.c"
+gcc -shared -fPIC -O2 -o "$here/out/libgdi_font.so" "$here/gdi_font.c" -l:libfontconfig.so.1
 sed "s|<dllmap dll=\"gdi32.dll\" target=\"[^\"]*\"|<dllmap dll=\"gdi32.dll\" target=\"$here/out/libgdi_font.so\"|" \
     /etc/mono/config > "$here/out/mono-config"
 grep -q "libgdi_font.so" "$here/out/mono-config"
