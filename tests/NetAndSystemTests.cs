@@ -95,7 +95,7 @@ namespace CyriRo.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             string server = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            var def = Def("internet", "", "ping1", "127.0.0.1", "ping2", "localhost");
+            var def = Def("internet", "", "ping1", "127.0.0.1", "ping2", "127.0.0.1");
             var r = await NetChecks.Internet(def, server);
             Assert.Equal("DNS کار نمی‌کند", r.Items[0].Value);
             Assert.Equal("warn", r.Items[0].Status);
