@@ -166,8 +166,9 @@ namespace CyriRo
         /// </summary>
         private static Font Measurable(Font f)
         {
-            try { return f.Height > 0 ? f : f; }
-            catch (ArgumentException) { return new Font(f.FontFamily.Name, f.Size, f.Style); }
+            try { if (f.Height > 0) return f; }
+            catch (ArgumentException) { }
+            return new Font(f.FontFamily.Name, f.Size, f.Style);
         }
 
         private static Label Note() { return new Label { AutoSize = true, MaximumSize = new Size(460, 0) }; }
