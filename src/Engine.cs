@@ -229,9 +229,9 @@ namespace CyriRo
                 try
                 {
                     await api.PushAsync(batch, ct).ConfigureAwait(false);
-                    // Math.Min keeps RemoveRange from throwing if the queue now holds fewer items
-                    // than were sent.
-                    lock (_lock) _queue.RemoveRange(0, Math.Min(batch.Count, _queue.Count));
+                    // Removes the sent results themselves: while the push waited, the cap may have
+                    // dropped some of them and newer results moved up to the front.
+                    lock (_lock) _queue.RemoveAll(batch.Contains);
                     _state.LastPush = DateTime.Now;
                 }
                 catch (ApiException e) when (e.Code == 400)
@@ -239,7 +239,7 @@ namespace CyriRo
                     // داده نامعتبر: از صف بردار وگرنه تا ورود دستی گیر می‌کند
                     SetError("ارسال رد شد: " + e.Message);
                     // A rejected batch is discarded and flushing stops for this tick.
-                    lock (_lock) _queue.RemoveRange(0, Math.Min(batch.Count, _queue.Count));
+                    lock (_lock) _queue.RemoveAll(batch.Contains);
                     return;
                 }
                 catch (Exception e)

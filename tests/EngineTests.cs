@@ -1,6 +1,7 @@
 /*
  * The service job: Engine.RunAsync against the ITM stand-in, and the rules its loop rests on:
- * an unknown token, a rejected batch, run-now and the enrollment call.
+ * an unknown token, a rejected batch, the queue's cap during a push, run-now and the enrollment
+ * call.
  */
 using System;
 using System.IO;
@@ -8,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -106,6 +108,45 @@ namespace CyriRo.Tests
                     });
                     Assert.Equal(0, State().Pending);
                     Assert.Empty(itm.Output.Skip(1));
+                }
+            }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void Results_finishing_during_a_push_at_the_cap_are_all_sent()
+        {
+            // An outage (the stand-in can't read its list) fills the queue to its cap of 500; then a
+            // push waits on the stopped stand-in while an HTTP check finishes and the cap trims.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            string checks = "[{\"id\": 501, \"type\": \"http\", \"params\": {\"url\": \"http://127.0.0.1:" + port + "/\"}}"
+                + string.Concat(Enumerable.Range(1, 500).Select(i => "," + Unknown.Replace("\"id\": 2,", "\"id\": " + i + ","))) + "]";
+            using (var data = new TempData())
+            {
+                string list = data.File("list.json", "not json");
+                using (var itm = new StandIn("itm_server.py", "--code C1 --checks " + list))
+                {
+                    Enroll(itm, "C1");
+                    File.WriteAllText(Store.ChecksPath, checks);
+                    RunEngine(() =>
+                    {
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            StandIn.Until(() => State().Pending == 500, "queue filled during the outage");
+                            itm.Signal("STOP");
+                            File.WriteAllText(list, checks);
+                            Thread.Sleep(6000);     // the next tick's push now waits on the stand-in
+                            var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                            client.GetStream().Write(reply, 0, reply.Length);
+                            Thread.Sleep(1000);
+                        }
+                        itm.Signal("CONT");
+                        StandIn.Until(() => State().Pending == 0 && State().LastPush != null, "queue flushed");
+                    });
+                    var sent = itm.Output.Skip(1).Select(l => Regex.Match(l, "\"check_id\": (\\d+)").Groups[1].Value);
+                    Assert.Equal(501, sent.Distinct().Count());
                 }
             }
             listener.Stop();

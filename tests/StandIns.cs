@@ -40,6 +40,9 @@ namespace CyriRo.Tests
         public List<string> Output { get { lock (_out) return _out.ToList(); } }
         public List<string> Errors { get { lock (_err) return _err.ToList(); } }
 
+        /// <summary>Signals the stand-in: STOP holds its answers, CONT lets them go.</summary>
+        public void Signal(string name) => Process.Start("kill", "-" + name + " " + _process.Id).WaitForExit();
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
