@@ -110,8 +110,9 @@ namespace CyriRo.Checks
                     using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                     {
                         // Only the existence of each key matters; no values are read.
-                        bool cbs = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending") != null;
-                        bool wu = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null;
+                        bool cbs, wu;
+                        using (var k = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")) cbs = k != null;
+                        using (var k = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired")) wu = k != null;
                         bool pending = cbs || wu;
                         res.Items.Add(SensorItem.StatusOf("pending_reboot", "ری‌استارت معلق",
                             pending ? "warn" : "ok",
