@@ -248,9 +248,8 @@ namespace CyriRo.Checks
             for (int page = 0; page < 20; page++)
             {
                 List<JsonElement> got;
-                int count;
-                JsonElement pagination = default(JsonElement);
-                bool hasPagination = false;
+                JsonElement pagination;
+                bool hasPagination;
                 // before is the offset requested for this page, compared later with the skip the
                 // server echoes.
                 int before = all.Count;
@@ -267,7 +266,6 @@ namespace CyriRo.Checks
                         got = new List<JsonElement>();
                         if (!root.TryGetProperty("data", out JsonElement data) || data.ValueKind != JsonValueKind.Array)
                             return (all, false);
-                        count = data.GetArrayLength();
                         foreach (var e in data.EnumerateArray())
                             got.Add(e.Clone());
                         hasPagination = root.TryGetProperty("pagination", out pagination);
@@ -293,7 +291,7 @@ namespace CyriRo.Checks
                     return (all, true);
                 // An empty page before the total would repeat the same request without progress;
                 // for the cap, a total of 1000 stops incomplete after 500 records.
-                if (all.Count > total || count == 0 || all.Count > 400)
+                if (all.Count > total || got.Count == 0 || all.Count > 400)
                     return (all, false);
             }
             // Reached only after twenty pages, none of which reached the total or tripped the
