@@ -106,7 +106,7 @@ namespace CyriRo.Checks
 
         private static async Task<(bool open, double ms, string why)> TcpConnect(string host, int port, int timeoutMs)
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             using (var client = new TcpClient())
             {
                 try
